@@ -4,6 +4,7 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using OpenCvSharp;
 using DirectShowLib;
+using FormatType = DirectShowLib.FormatType;
 
 namespace DryFire;
 

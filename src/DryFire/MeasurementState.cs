@@ -1,0 +1,7 @@
+namespace DryFire;
+
+/// <summary>Estado de medición que muestra la etiqueta del HUD.</summary>
+public enum MeasurementState
+{
+    Editor
+}
