@@ -31,6 +31,54 @@ namespace DryFireApp
         [DllImport("winmm.dll", EntryPoint = "PlaySound", SetLastError = true)]
         private static extern bool PlaySound(byte[] sound, nint module, uint flags);
 
+        public FeedbackForm()
+        {
+            brightness = 190;
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = Screen.PrimaryScreen.Bounds;
+            BackColor = Color.FromArgb(brightness, brightness, brightness);
+            DoubleBuffered = true;
+            KeyPreview = true;
+            KeyDown += HandleKeyDown;
+            closeButton = new Button
+            {
+                Text = "Cerrar",
+                Size = new Size(140, 44),
+                Location = new Point(ClientSize.Width - 160, ClientSize.Height - 64),
+                Anchor = AnchorStyles.Right | AnchorStyles.Bottom,
+                BackColor = Color.DimGray,
+                ForeColor = Color.White
+            };
+            closeButton.Click += CloseButtonClick;
+            Controls.Add(closeButton);
+            beepSound = CreateBeep();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            Graphics g = e.Graphics;
+            double mean = shotCount > 0 ? scoreSum / shotCount : 0.0;
+            using (var font = new Font("Segoe UI", 18f, FontStyle.Bold))
+            {
+                g.DrawString($"{caption}  ·  umbral {sensitivity:F0}  ·  disparos {shotCount}  ·  último {lastScore}  ·  media {mean:F0}   (+/- brillo, Esc)", font, Brushes.Black, 12f, 10f);
+            }
+            if (lastShot is Point p)
+            {
+                using (var pen = new Pen(Color.DarkRed, 3f))
+                {
+                    g.DrawEllipse(pen, p.X - 14, p.Y - 14, 28, 28);
+                    g.DrawLine(pen, p.X - 24, p.Y, p.X + 24, p.Y);
+                    g.DrawLine(pen, p.X, p.Y - 24, p.X, p.Y + 24);
+                }
+                using (var font = new Font("Segoe UI", 14f, FontStyle.Bold))
+                {
+                    g.DrawString(lastScore.ToString(), font, Brushes.DarkRed, p.X + 18, p.Y + 18);
+                }
+            }
+        }
+
         private void RestoreCursor(bool afterShot)
         {
             if (cursorHidden)
@@ -125,7 +173,7 @@ namespace DryFireApp
             {
                 lastShot = PointToClient(shot.Screen);
                 double margin = Math.Min(shot.ContrastMargin, shot.BrightMargin);
-                lastScore = (int)Math.Round(Math.Clamp((margin - 2.0) / 12.0 * 100.0, 0.0, 100.0));
+                lastScore = (int)Math.Round(Math.Max(0.0, Math.Min(100.0, (margin - 2.0) / 12.0 * 100.0)));
                 shotCount++;
                 scoreSum += lastScore;
                 try

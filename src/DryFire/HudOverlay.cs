@@ -51,6 +51,12 @@ public sealed class HudOverlay : Form
         _info.Font = new Font("Consolas", 8);
 
         Controls.AddRange(new Control[] { tag, last, _line1, _line2, trend, _info });
+        int top = 6;
+        foreach (Control c in new Control[] { tag, last, _line1, trend, _line2, _info })
+        {
+            c.Location = new Point(10, top);
+            top += c.PreferredSize.Height + 2;
+        }
         Size = new Size(330, 156);
 
         // Arrastrable en toda la ventana (clic + arrastre = reubicar).
