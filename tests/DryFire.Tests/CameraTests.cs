@@ -32,8 +32,8 @@ public class CameraTests
 
             using var frame = new Mat();
             double normal = NextMean(camera, frame);
-            Assert.Equal(new Size(160, 120), frame.Size());
             Assert.False(camera.TryGetFrame(frame));
+            Assert.Equal(new Size(160, 120), frame.Size());
 
             camera.SetExposureManual(-8);
             double dark = NextMean(camera, frame, 3);
