@@ -118,6 +118,7 @@ namespace DryFireApp
             long frameIndex = 0;
             bool dotVisible = false;
             double marginSum = 0.0;
+            byte[]? pixels = null;
             using (var frame = new Mat())
             using (var gray = new Mat())
             using (var bgra = new Mat())
@@ -179,7 +180,7 @@ namespace DryFireApp
                             detector.FillShotArea(frame, Scalar.All(255));
                             Cv2.CvtColor(frame, bgra, ColorConversionCodes.BGR2BGRA);
                             int rowBytes = bgra.Cols * 4;
-                            byte[] pixels = new byte[rowBytes * bgra.Rows];
+                            pixels ??= new byte[rowBytes * bgra.Rows];
                             CopyPixels(bgra, pixels, rowBytes, bgra.Rows);
                             var bitmap = new Bitmap(bgra.Cols, bgra.Rows, PixelFormat.Format32bppRgb);
                             BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
