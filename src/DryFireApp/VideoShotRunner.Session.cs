@@ -19,7 +19,7 @@ namespace DryFireApp
 
         // La sesión: abre la fuente, calibra, muestra las ventanas y detecta disparos
         // en un hilo aparte hasta que se cierra la pantalla de respuesta.
-        private void a(double seconds, string source, bool preview, bool loop, int? threshold)
+        private void RunSession(double seconds, string source, bool preview, bool loop, int? threshold)
         {
             int level = threshold ?? DefaultThreshold;
             bool isCamera = int.TryParse(source, out int cameraIndex);

@@ -12,7 +12,7 @@ namespace DryFireApp
 
         public static void Run(double seconds, string source, bool preview = false, bool loop = false, int? threshold = null)
         {
-            new VideoShotRunner().a(seconds, source, preview, loop, threshold);
+            new VideoShotRunner().RunSession(seconds, source, preview, loop, threshold);
         }
 
         // Copies the pixel rows of a Mat into a byte buffer, row by row when the Mat is not continuous.
