@@ -62,7 +62,7 @@ public sealed class DirectShowCapture : IDisposable, ISampleGrabberCB
 
             _graph = (IFilterGraph2)new FilterGraph();
             _capBuilder = (ICaptureGraphBuilder2)new CaptureGraphBuilder2();
-            _capBuilder.SetFiltergraph((IGraphBuilder)_graph);
+            _capBuilder.SetFiltergraph(_graph);
 
             if (_graph.AddSourceFilterForMoniker(dev.Mon, null, dev.Name, out _cam) < 0 || _cam == null)
                 return false;

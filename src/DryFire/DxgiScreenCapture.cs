@@ -112,7 +112,7 @@ internal sealed class DxgiScreenCapture : IDisposable
             var map = _context.Map(_staging, 0, MapMode.Read);
             try
             {
-                using var bgrMat = Mat.FromPixelData(_height, _width, MatType.CV_8UC4, map.DataPointer, (long)map.RowPitch);
+                using var bgrMat = Mat.FromPixelData(_height, _width, MatType.CV_8UC4, map.DataPointer, map.RowPitch);
                 bgrMat.CopyTo(_bgra);
             }
             finally

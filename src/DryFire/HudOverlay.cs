@@ -28,7 +28,7 @@ public sealed class HudOverlay : Form
         {
             var cp = base.CreateParams;
             // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST.
-            cp.ExStyle |= unchecked((int)0x08000000) | 0x00000080 | 0x00000008;
+            cp.ExStyle |= 0x08000000 | 0x00000080 | 0x00000008;
             return cp;
         }
     }
